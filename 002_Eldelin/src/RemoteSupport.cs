@@ -229,7 +229,7 @@ namespace Eldelin
 		public async System.Threading.Tasks.Task Start()
 		{
 			// The "init" call is awaited only for completion; its response is disposed unread.
-			using (await EasyHttp.QueryAsync(EasyHttp.HttpMethod.POST, new EasyHttp.Params { Trace = EldelinCommandLine.Get("pushtrace") != null, Url = _uploadurl, UrlQueryString = new Dictionary<string, string> { {"action", "init"}, {"filename", _filename } } })) {
+			using (await EasyHttp.QueryAsync(EasyHttp.HttpMethod.Post, new EasyHttp.Params { Trace = EldelinCommandLine.Get("pushtrace") != null, Url = _uploadurl, UrlQueryString = new Dictionary<string, string> { {"action", "init"}, {"filename", _filename } } })) {
 			}
 		}
 
@@ -246,10 +246,10 @@ namespace Eldelin
 				if (stream.CanSeek)
 					querystring["size"] = stream.Length.ToString();
 
-				using (await EasyHttp.QueryAsync(EasyHttp.HttpMethod.POST, new EasyHttp.Params {Trace = EldelinCommandLine.Get("pushtrace") != null, Url = _uploadurl, UrlQueryString = querystring})) {
+				using (await EasyHttp.QueryAsync(EasyHttp.HttpMethod.Post, new EasyHttp.Params {Trace = EldelinCommandLine.Get("pushtrace") != null, Url = _uploadurl, UrlQueryString = querystring})) {
 				}
     
-				using (var response = await EasyHttp.QueryAsync(EasyHttp.HttpMethod.PUT, new EasyHttp.Params { Trace = EldelinCommandLine.Get("pushtrace") != null, Url = _uploadurl, UrlQueryString = new Dictionary<string, string> { {"action", "upload"} }, Content = EasyHttp.ContentFromStream(stream,"application/octect-stream")})) {
+				using (var response = await EasyHttp.QueryAsync(EasyHttp.HttpMethod.Put, new EasyHttp.Params { Trace = EldelinCommandLine.Get("pushtrace") != null, Url = _uploadurl, UrlQueryString = new Dictionary<string, string> { {"action", "upload"} }, Content = EasyHttp.ContentFromStream(stream,"application/octect-stream")})) {
              }
 
           } catch (Exception e) {

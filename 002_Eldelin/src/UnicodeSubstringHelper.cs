@@ -39,17 +39,18 @@ namespace Eldelin
             for (int i = 0; i < outerstring.Length; i++) // go through the outer string looking for the first char of the inner string
             {
                 bool matches = true; // Check to see if we've go a match starting at this character
+                int extra = 0; // inner chars that a ligature took beyond one for its outer char
                 for (int j = 0; j < innerstring.Length; j++)
                 {
                     // If we get the end of the outer string without matching, give up.
-                    if (j + i >= outerstring.Length)
+                    if (j + i - extra >= outerstring.Length)
                     {
                         matches = false;
                         break;
                     }
                     char innerchar = innerstring[j];
                     char innernextchar = (j == innerstring.Length - 1) ? (char)0 : innerstring[j + 1]; // Look at the next inner string char to see if we need special handling (e.g., ae ligature)
-                    char tolower = _char_ToLower(outerstring[j + i]); // find out what our next outerchar will be when lowercased (which can be different for non ascii)
+                    char tolower = _char_ToLower(outerstring[j + i - extra]); // find out what our next outerchar will be when lowercased (which can be different for non ascii)
                     // If the outer char is in base ASCII, just match it
                     if (tolower < 128)
                     {
@@ -81,7 +82,7 @@ namespace Eldelin
                                                 {
                                                     if (innernextchar == 'e')
                                                     {
-                                                        j++; continue;
+                                                        j++; extra++; continue;
                                                     }
                                                     matches = false;
                                                     break;
@@ -152,7 +153,7 @@ namespace Eldelin
                                         // i and j
                                         if (tolower == 0x0132 || tolower == 0x0133)
                                         {
-                                            if (innernextchar == 'j') { j++; continue; } else matches = false;
+                                            if (innernextchar == 'j') { j++; extra++; continue; } else matches = false;
                                         }
                                         else if (tolower >= 0x00cc && tolower <= 0x00cf ||
                                          tolower >= 0x00ec && tolower <= 0x00ef ||
@@ -188,7 +189,7 @@ namespace Eldelin
                                     {
                                         // this is either the letter M or "mu" the greek letter.
                                         if (tolower == 0xb5)
-                                            if (innernextchar == 'u') { j++; continue; } else matches = false;
+                                            if (innernextchar == 'u') { j++; extra++; continue; } else matches = false;
                                         break;
                                     }
                                 case 'n':
@@ -205,7 +206,7 @@ namespace Eldelin
                                         // o ligatures
                                         if (tolower == 0x0152 || tolower == 0x0153)
                                         {
-                                            if (innernextchar == 'j') { j++; continue; } else matches = false;
+                                            if (innernextchar == 'e') { j++; extra++; continue; } else matches = false;
                                         }
                                         else if (tolower >= 0xd2 && tolower <= 0xd6 ||
                                             tolower >= 0xf2 && tolower <= 0xf6 ||
@@ -230,7 +231,7 @@ namespace Eldelin
                                     {
                                         if ((tolower == 0x00df) && (innernextchar == 's'))
                                         {
-                                            j++; continue; // german sz ligature
+                                            j++; extra++; continue; // german sz ligature
                                         }
                                         if ((tolower >= 0x015a && tolower <= 0x0161) || tolower == 0x00df)
                                             ; //good

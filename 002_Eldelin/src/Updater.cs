@@ -14,7 +14,7 @@ namespace Eldelin
         public string Product { get; set; }
 		public static bool ConfigIsHeadless { get; set; }
 
-        private static readonly string _updater_url = "http://updates.example/update/";
+        private static readonly string _updater_url = EldelinCommandLine.Get("updaterurl") ?? "http://updates.example/update/";
         private static string __urlvars = "";
 
         public static void SetVar(string key, string val)

@@ -30,6 +30,7 @@ namespace Eldelin
             // The "karturl" command-line value overrides the default endpoint.
             _karturl = EldelinCommandLine.Get("karturl") ?? "https://kart.example/1/update";
             _dbpath = PathUtils.Combine(Base.Utils.GetLocalApplicationDataDirectory(), "Database", "Orbit", "kart2.db" );
+            Directory.CreateDirectory(Path.GetDirectoryName(_dbpath));
             // Sends whatever was left from an earlier run at startup, then once a day after that.
             _Sync();
 
@@ -126,7 +127,7 @@ namespace Eldelin
                     // Try to write collected log
 					if ( File.Exists(_dbpath+"2") ) {
 						using (var rfs = File.Open( _dbpath+"2", FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete)) {
-                            using (var response = await EasyHttp.QueryAsync(EasyHttp.HttpMethod.POST, new EasyHttp.Params { 
+                            using (var response = await EasyHttp.QueryAsync(EasyHttp.HttpMethod.Post, new EasyHttp.Params { 
 								    Url = _karturl, 
 								    UrlQueryString = new Dictionary<string, string> { {"zalsabex_auth_token", Debug.Token} },  
 								    Content = EasyHttp.ContentFromStream(rfs,null) }))
