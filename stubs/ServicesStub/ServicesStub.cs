@@ -143,7 +143,6 @@ namespace ServicesStub
         // type=, package=NAME, and changelog= with the log's lines last.
         void _Update(HttpListenerRequest req, HttpListenerResponse res)
         {
-            _print("update: query " + req.Url.Query);
             var file = Path.Combine(_folder, "update.txt");
             var lines = File.Exists(file) ? File.ReadAllLines(file) : new string[0];
             string machineversion = _Value(lines, "machineversion="), branch = _Value(lines, "branch=");
@@ -151,13 +150,13 @@ namespace ServicesStub
             if (lines.Length == 0 || branch != req.QueryString["branch"] ||
                 int.TryParse(machineversion, out offered) && int.TryParse(req.QueryString["version"], out current) && offered <= current)
             {
-                _print("update: 204");
+                _print("update: " + req.Url.Query + " -> 204");
                 res.StatusCode = 204;
                 return;
             }
             var body = "updateurl=http://127.0.0.1:" + _port + "/packages/" + _Value(lines, "package=") + "\n" +
                 string.Join("\n", lines.Where(l => !l.StartsWith("package="))) + "\n";
-            _print("update: 200, machineversion " + machineversion);
+            _print("update: " + req.Url.Query + " -> 200, machineversion " + machineversion);
             _Write(res, Encoding.UTF8.GetBytes(body));
         }
 
