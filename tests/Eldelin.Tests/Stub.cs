@@ -25,6 +25,9 @@ namespace Eldelin.Tests
 
         static Stub()
         {
+            // The stand-in shares the thread pool with the library's blocking calls (Updater's
+            // timer scans each block a thread), so the pool starts with room for both.
+            ThreadPool.SetMinThreads(32, 32);
             Server = new ServicesStub.ServicesStub(Port, MooPort, Data, "support", l => { lock (_lines) _lines.Add(l); });
             Server.Start();
             EldelinCommandLine.Initialize(new[] { "--karturl=" + Url("/kart"), "--updaterurl=" + Url("/update/") });

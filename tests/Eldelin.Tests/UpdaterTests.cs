@@ -17,11 +17,13 @@ namespace Eldelin.Tests
         // A quote and a space in the path prove that the arguments reach tar and the scripts whole.
         static readonly string _tmpdir = Path.Combine(Stub.Folder, "inst'all dir");
         static readonly string _argsfile = Path.Combine(Stub.Folder, "args.txt");
-        Updater _updater = Updater.Instance;
+        Updater _updater;
 
         public UpdaterTests()
         {
+            // The stand-in sets the command line, which Updater reads once, when first used.
             Stub.Clear();
+            _updater = Updater.Instance;
             Directory.CreateDirectory(_tmpdir);
             Environment.SetEnvironmentVariable("ZALSABEX_INSTALL_TMPDIR", _tmpdir);
             _updater.Product = "TestProduct";
@@ -152,12 +154,14 @@ namespace Eldelin.Tests
                     branch = "stable";
                     version = new Version(100, "1.0", "stable");
                     return !stop;
-                }, TimeSpan.FromMilliseconds(100));
-                Assert.True(Stub.WaitFor(() => count == 1));
-                Thread.Sleep(600);
+                }, TimeSpan.FromMilliseconds(400));
+                Assert.True(Stub.WaitFor(() => count >= 1));
+                Thread.Sleep(1000);
                 Assert.Equal(1, count);
                 _updater.ResetUpdate();
-                Assert.True(Stub.WaitFor(() => count == 2));
+                Assert.True(Stub.WaitFor(() => count >= 2));
+                Thread.Sleep(500);
+                Assert.Equal(2, count);
             }
             finally
             {
