@@ -109,7 +109,8 @@ namespace ServicesStub
             }
             var body = _Body(req);
             File.AppendAllText(Path.Combine(_folder, "kart.log"), body);
-            _print("kart: " + body.Split('\n').Count(l => l.Trim().Length > 0) + " records");
+            var records = body.Split('\n').Select(l => l.Trim()).Where(l => l.Length > 0).ToList();
+            _print("kart: " + records.Count + " records" + string.Concat(records.Select(r => "\n  " + r)));
             return 200;
         }
 
