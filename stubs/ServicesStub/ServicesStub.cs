@@ -192,7 +192,8 @@ namespace ServicesStub
         async Task _MooWebSocket(WebSocket ws)
         {
             _print("moo: ws client connected");
-            _send = bytes => ws.SendAsync(new ArraySegment<byte>(bytes), WebSocketMessageType.Binary, true, CancellationToken.None);
+            Func<byte[], Task> send = bytes => ws.SendAsync(new ArraySegment<byte>(bytes), WebSocketMessageType.Binary, true, CancellationToken.None);
+            _send = send;
             try
             {
                 var buf = new byte[8192];
@@ -214,6 +215,7 @@ namespace ServicesStub
             catch (Exception)
             {
             }
+            Interlocked.CompareExchange(ref _send, null, send);
             _print("moo: client went away");
         }
 
@@ -222,6 +224,7 @@ namespace ServicesStub
             using (client)
             {
                 var stream = client.GetStream();
+                Func<byte[], Task> send = null;
                 try
                 {
                     var ns = new byte[Encoding.UTF8.GetByteCount(_namespace)];
@@ -229,7 +232,8 @@ namespace ServicesStub
                     var id = new byte[16];
                     await stream.ReadExactlyAsync(id, 0, 16);
                     _print("moo: mootcp client connected, namespace " + Encoding.UTF8.GetString(ns) + ", id " + new Guid(id));
-                    _send = bytes => stream.WriteAsync(bytes, 0, bytes.Length);
+                    send = bytes => stream.WriteAsync(bytes, 0, bytes.Length);
+                    _send = send;
                     while (await _ReadAnswer(stream))
                     {
                     }
@@ -237,6 +241,7 @@ namespace ServicesStub
                 catch (Exception)
                 {
                 }
+                Interlocked.CompareExchange(ref _send, null, send);
                 _print("moo: client went away");
             }
         }
