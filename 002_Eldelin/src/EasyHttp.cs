@@ -127,7 +127,7 @@ namespace Eldelin {
                 p.TimeOut.Value : default_timeout;
 
             // cancel ourselves if we take too long
-            var timeout_cts = new CancellationTokenSource(timeout);
+            using var timeout_cts = new CancellationTokenSource(timeout);
 
             // Measures elapsed time for the trace lines, including the timeout and cancel
             // messages.
@@ -374,10 +374,10 @@ namespace Eldelin {
 
             public MultiPartContent(string contenttype = null) : base(null) {
                 _boundary = Guid.NewGuid().ToString("N");
-                // The value ends in CRLF and carries the boundary in quotes. Writing that CRLF
-                // again would produce a stray blank line in the header block.
+                // The value carries the boundary in quotes, and no CRLF: whoever writes the header
+                // ends its line.
                 Headers["Content-Type"] = String.Format(
-                    "{0}; boundary=\"{1}\"\r\n",
+                    "{0}; boundary=\"{1}\"",
                     contenttype ?? "multipart/mixed", _boundary);
             }
 
@@ -557,12 +557,11 @@ namespace Eldelin {
         }
 
         /// <summary>
-        /// A count of -1 means the whole buffer, not buf.Length minus offset. A non-zero offset
-        /// with -1 would run past the end.
+        /// A count of -1 means the rest of the buffer from offset.
         /// </summary>
         public static Content ContentFromBytes(byte[] buf, int offset = 0, int count = -1, string contenttype = null) {
             if(count == -1) {
-                count = buf.Length;
+                count = buf.Length - offset;
             }
             return new BytesContent(buf, offset, count, contenttype);
         }

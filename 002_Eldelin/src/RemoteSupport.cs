@@ -24,9 +24,10 @@ namespace Eldelin
 		    // Set up connection to remote support server
 		    Uri uri = new Uri(url);
             // The connection is set up on a background task, so the constructor returns before it
-            // finishes and any failure only ends in Dispose.
+            // finishes and any failure is only logged and ends in Dispose.
             System.Threading.Tasks.Task.Run(async () =>
                 {
+                    TcpClient tcp = null;
                     try {
                         if (uri.Scheme == "ws" || uri.Scheme == "wss") {
 
@@ -39,10 +40,10 @@ namespace Eldelin
                             _moo = new MooConnection(new MooClientWebSocketTransport(ws));
 
                         } else if (uri.Scheme == "mootcp") {
-                            var tcp = new TcpClient(uri.Host, uri.Port);
+                            tcp = new TcpClient(uri.Host, uri.Port);
                             // The path is expected to be "/<namespace>/<id>"; a path with no
                             // second segment makes seg[1] throw, which the catch turns into
-                            // Dispose.
+                            // closing the socket and Dispose.
                             string[] seg = uri.AbsolutePath.Substring(1).Split ('/');
                             var ns = System.Text.Encoding.UTF8.GetBytes(seg[0]);
                             // The namespace bytes go out first, then the 16-byte GUID, before the
@@ -50,6 +51,7 @@ namespace Eldelin
                             await tcp.GetStream().WriteAsync(ns, 0, ns.Length);
                             Guid metaid;
                             if( !UID.TryDecodeGUID(seg[1], out metaid ) ) {
+                                tcp.Close();
                                 Dispose();
                                 return;
                             }
@@ -67,6 +69,8 @@ namespace Eldelin
 						_moo.Start();
 
                     } catch (Exception e) {
+						Log.WriteException("[clientsupport] connecting to " + _url + " failed:", e);
+						if (tcp != null) tcp.Close();
 						Dispose();
                     }
                 });
@@ -181,7 +185,7 @@ namespace Eldelin
 			try {
 				jsontext = msg.Content.AsString();
 			} catch (Exception e) {
-				throw new Exception(string.Format("could not parse content into a JSON object: {0}", msg.Content.AsString()), e);
+				throw new Exception(string.Format("could not parse content into a JSON object: {0}", e.Message), e);
 			}
 
 			try {
@@ -249,7 +253,7 @@ namespace Eldelin
 				using (await EasyHttp.QueryAsync(EasyHttp.HttpMethod.Post, new EasyHttp.Params {Trace = EldelinCommandLine.Get("pushtrace") != null, Url = _uploadurl, UrlQueryString = querystring})) {
 				}
     
-				using (var response = await EasyHttp.QueryAsync(EasyHttp.HttpMethod.Put, new EasyHttp.Params { Trace = EldelinCommandLine.Get("pushtrace") != null, Url = _uploadurl, UrlQueryString = new Dictionary<string, string> { {"action", "upload"} }, Content = EasyHttp.ContentFromStream(stream,"application/octect-stream")})) {
+				using (var response = await EasyHttp.QueryAsync(EasyHttp.HttpMethod.Put, new EasyHttp.Params { Trace = EldelinCommandLine.Get("pushtrace") != null, Url = _uploadurl, UrlQueryString = new Dictionary<string, string> { {"action", "upload"} }, Content = EasyHttp.ContentFromStream(stream,"application/octet-stream")})) {
              }
 
           } catch (Exception e) {

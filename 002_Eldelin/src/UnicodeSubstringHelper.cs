@@ -65,7 +65,7 @@ namespace Eldelin
                         }
                     } else
                     {
-                        // The easy ASCII case didn't happen. Combining marks and Greek are not inspected.
+                        // The easy ASCII case didn't happen. Combining marks and Greek have no folded forms: they match only themselves.
                         if (tolower < 768 || tolower >= 1024)
                         {
                             // Scan the ASCII cases.
@@ -93,7 +93,7 @@ namespace Eldelin
                                                         tolower >= '\u00e0' && tolower <= '\u00e5' ||
                                                         tolower >= '\u0100' && tolower <= '\u0105' ||
                                                         tolower >= '\u01cd' && tolower <= '\u01ce' ||
-                                                        tolower >= '\u01d3' && tolower <= '\u01e1' ||
+                                                        tolower >= '\u01de' && tolower <= '\u01e1' ||
                                                         tolower >= '\u01fa' && tolower <= '\u01fb' ||
                                                         tolower >= '\u0200' && tolower <= '\u0203')
                                                         ; // good.
@@ -189,7 +189,10 @@ namespace Eldelin
                                     {
                                         // this is either the letter M or "mu" the greek letter.
                                         if (tolower == 0xb5)
+                                        {
                                             if (innernextchar == 'u') { j++; extra++; continue; } else matches = false;
+                                        }
+                                        else matches = false;
                                         break;
                                     }
                                 case 'n':
@@ -291,15 +294,18 @@ namespace Eldelin
                                         break;
                                     }
 
-                                // no accented forms are checked for these
+                                // no accented forms are checked for these, nor for any other char: it matches only itself
                                 case 'f':
                                 case 'p':
                                 case 'q':
                                 case 'v':
                                 case 'x':
+                                default:
+                                    if (Char.ToLower(tolower) != innerchar) matches = false;
                                     break;
                             }
                         }
+                        else if (Char.ToLower(tolower) != innerchar) matches = false;
                     }
                     if (matches == false)
                         // If we found out we don't match this character, stop.  Move out of the innerstring

@@ -357,6 +357,7 @@ namespace Eldelin
                     catch (Exception ex)
                     {
                         InstallFailed(update, ex);
+                        return;
                     }
 
                     if (exitcode == 0)
@@ -520,6 +521,7 @@ namespace Eldelin
 
                     client.DownloadFileCompleted += delegate (Object sender, System.ComponentModel.AsyncCompletedEventArgs e)
                     {
+                        client.Dispose();
                         if (e.Error != null)
                         {
                             if (onfailed != null)

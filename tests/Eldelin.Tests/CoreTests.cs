@@ -45,6 +45,12 @@ namespace Eldelin.Tests
             Assert.True(UnicodeSubstringHelper.Contains("Œuvre", "oeuvre"));
             Assert.False(UnicodeSubstringHelper.Contains("Straße", "strand"));
             Assert.True(UnicodeSubstringHelper.Contains("Straße", ""));
+            // An outer non-ASCII char matches only its own forms: not a digit, 'f', 'm' or another letter.
+            Assert.False(UnicodeSubstringHelper.Contains("Café", "caf1") || UnicodeSubstringHelper.Contains("Café", "caff") || UnicodeSubstringHelper.Contains("Café", "cafm") || UnicodeSubstringHelper.Contains("Café", "cafü"));
+            Assert.True(UnicodeSubstringHelper.Contains("CAFÉ", "café"));
+            // Greek letters and combining marks match only themselves.
+            Assert.False(UnicodeSubstringHelper.Contains("Ωmega", "xmega") || UnicodeSubstringHelper.Contains("e\u0301", "ex"));
+            Assert.True(UnicodeSubstringHelper.Contains("ΩMEGA", "ωmega"));
         }
 
         static void ResetExternal()

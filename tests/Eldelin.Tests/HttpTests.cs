@@ -120,6 +120,13 @@ namespace Eldelin.Tests
             Assert.Contains("Content-Type: multipart/form-data; boundary=", text);
             Assert.Contains("Content-Length: 1\r\nContent-Disposition: form-data; name=field\r\n\r\nv\r\n", text);
             Assert.Contains("Content-Disposition: form-data; name=file; filename=\"f.txt\"\r\n\r\ndata\r\n--", text);
+
+            // A nested multipart part keeps its headers together, ended by one blank line.
+            var nested = new EasyHttp.MultiPartContent();
+            nested.Add(EasyHttp.ContentFromString("x"));
+            form = new EasyHttp.MultiPartFormContent();
+            form.Add(nested, "nested");
+            Assert.Matches("Content-Type: multipart/mixed; boundary=\"\\w+\"\r\nContent-Disposition: form-data; name=nested\r\n\r\n", await Post(form));
         }
 
         [Fact]

@@ -82,28 +82,32 @@ namespace Eldelin.Tests
             }
         }
 
-        Exception Install(string type, string entry, string script)
+        Exception Install(string type, string entry, string script, int mode = 0x1ed)
         {
             var src = Path.Combine(Stub.Folder, "package");
             if (Directory.Exists(src))
                 Directory.Delete(src, true);
             Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(src, entry)));
             File.WriteAllText(Path.Combine(src, entry), "#!/bin/sh\n" + script + "\n");
-            File.SetUnixFileMode(Path.Combine(src, entry), (UnixFileMode)0x1ed);
+            File.SetUnixFileMode(Path.Combine(src, entry), (UnixFileMode)mode);
             File.Delete(Path.Combine(Stub.Data, "package.tar"));
             TarFile.CreateFromDirectory(src, Path.Combine(Stub.Data, "package.tar"), false);
             Offer(500, type, "package.tar");
             var update = (Update)Download((Update)Scan(100));
 
             var done = new TaskCompletionSource<Exception>();
-            InstallCompletedDelegate completed = u => done.TrySetResult(null);
-            InstallFailedDelegate failed = (u, e) => done.TrySetResult(e);
+            int results = 0;
+            InstallCompletedDelegate completed = u => { Interlocked.Increment(ref results); done.TrySetResult(null); };
+            InstallFailedDelegate failed = (u, e) => { Interlocked.Increment(ref results); done.TrySetResult(e); };
             _updater.InstallCompleted += completed;
             _updater.InstallFailed += failed;
             try
             {
                 _updater.InstallUpdate(update);
                 Assert.True(done.Task.Wait(10000));
+                // Each install ends in exactly one event.
+                Thread.Sleep(300);
+                Assert.Equal(1, results);
                 Assert.Empty(Directory.GetFileSystemEntries(_tmpdir));
                 return done.Task.Result;
             }
@@ -209,6 +213,8 @@ namespace Eldelin.Tests
             Assert.Matches("^nas .*__package.tar$", File.ReadAllText(_argsfile).Trim());
 
             Assert.Equal("update installer exited with 3", Install("NAS", "install", "exit 3").Message);
+            // A script that can't be started fails the install, and only fails it.
+            Assert.NotNull(Install("ZalsabexServer", "TestProduct/start.sh", "true", 0x1a4));
         }
     }
 }
