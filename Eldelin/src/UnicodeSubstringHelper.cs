@@ -4,14 +4,14 @@ namespace Eldelin
 {
     public static class UnicodeSubstringHelper
     {
-        private static char[] __lowertable;
+        private static char[] _lowertable;
 
         static UnicodeSubstringHelper()
         {
-            __lowertable = new char[128];
-            for (int i = 0; i < __lowertable.Length; i++)
+            _lowertable = new char[128];
+            for (int i = 0; i < _lowertable.Length; i++)
             {
-                __lowertable[i] = Char.ToLower((char)i);
+                _lowertable[i] = Char.ToLower((char)i);
             }
         }
 
@@ -27,7 +27,7 @@ namespace Eldelin
 
         private static char _char_ToLower(char p)
         {
-            if (p < 128) return __lowertable[p];
+            if (p < 128) return _lowertable[p];
             return p;
         }
 

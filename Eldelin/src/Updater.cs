@@ -15,11 +15,11 @@ namespace Eldelin
 		public static bool ConfigIsHeadless { get; set; }
 
         private static readonly string _updater_url = EldelinCommandLine.Get("updaterurl") ?? "http://updates.example/update/";
-        private static string __urlvars = "";
+        private static string _urlvars = "";
 
         public static void SetVar(string key, string val)
         {
-            __urlvars = __urlvars + "&" + Utils.UrlEncode(key) + "=" + Utils.UrlEncode(val);
+            _urlvars = _urlvars + "&" + Utils.UrlEncode(key) + "=" + Utils.UrlEncode(val);
         }
 
         class Singleton { internal static readonly Updater i = new Updater(); }
@@ -404,7 +404,7 @@ namespace Eldelin
                     Utils.UrlEncode(version.MachineValue.ToString()),
                     Utils.UrlEncode(desired_branch)
                 );
-                url += __urlvars;
+                url += _urlvars;
 
                 Log.WriteDebug("[base/updater] Checking for updates: " + url);
 
