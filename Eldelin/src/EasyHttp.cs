@@ -110,16 +110,15 @@ namespace Eldelin {
             Params p,
             CancellationToken canceltoken = default(CancellationToken)
         ) {
-            // Despite the name, this longer limit applies to POST and PUT: 600 s versus 120 s for
-            // GET and DELETE.
-            const int gets_timeout_sec = 600;
-            const int gets_timeout_sec_default = 120;
+            // POST and PUT get the longer limit: 600 s versus 120 s for GET and DELETE.
+            const int post_put_timeout_sec = 600;
+            const int timeout_sec_default = 120;
             
             // timeout could be caused by a link failure or an overloaded server
             var default_timeout =
                 (method == HttpMethod.Post || method == HttpMethod.Put)
-                ? TimeSpan.FromSeconds(gets_timeout_sec)
-                : TimeSpan.FromSeconds(gets_timeout_sec_default);
+                ? TimeSpan.FromSeconds(post_put_timeout_sec)
+                : TimeSpan.FromSeconds(timeout_sec_default);
 
             // let our users override thinking we know better
             var timeout =
