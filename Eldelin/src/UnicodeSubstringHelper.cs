@@ -213,7 +213,7 @@ namespace Eldelin
                                         }
                                         else if (tolower >= 0xd2 && tolower <= 0xd6 ||
                                             tolower >= 0xf2 && tolower <= 0xf6 ||
-                                            tolower == 0xba || tolower == 0xB0 || tolower == 0xD8 || tolower == 0xF8 || tolower == 0xBA || tolower == 0xB0 ||
+                                            tolower == 0xba || tolower == 0xB0 || tolower == 0xD8 || tolower == 0xF8 ||
                                             tolower >= 0x014C && tolower <= 0x0151 ||
                                             tolower >= 0x01d1 && tolower <= 0x01d2 ||
                                             tolower >= 0x01ea && tolower <= 0x01eb ||
