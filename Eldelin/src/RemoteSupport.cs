@@ -36,7 +36,7 @@ namespace Eldelin
                             var ws = new ClientWebSocket();
                             // The token gives up on the handshake after 5000 ms; a timeout throws
                             // and the catch below disposes.
-                            await ws.ConnectAsync(new Uri(url), new CancellationTokenSource(5000).Token);
+                            await ws.ConnectAsync(uri, new CancellationTokenSource(5000).Token);
                             _moo = new MooConnection(new MooClientWebSocketTransport(ws));
 
                         } else if (uri.Scheme == "mootcp") {
@@ -191,7 +191,7 @@ namespace Eldelin
 			try {
 				return (JDictionary)JSON.JsonDecode(jsontext);
 			} catch (Exception e) {
-				throw new Exception(string.Format("could not get content from moo message"), e);
+				throw new Exception("could not get content from moo message", e);
 			}
 		}
 

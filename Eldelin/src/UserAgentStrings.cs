@@ -34,7 +34,7 @@ namespace Eldelin
                     }
                     else
                     {
-                        builder.AppendFormat(",version=dev");
+                        builder.Append(",version=dev");
                     }
                     if (Base.Utils.AppNameWithModifier != null)
                     {
@@ -66,7 +66,7 @@ namespace Eldelin
                         else
                             builder.Append("cloud");
                     }
-                    builder.AppendFormat(String.Format(" ({0}; {1})", Base.Utils.AppNameWithModifier, Base.Utils.Platform));
+                    builder.AppendFormat(" ({0}; {1})", Base.Utils.AppNameWithModifier, Base.Utils.Platform);
                     _external = builder.ToString();
                 }
                 return _external;
