@@ -37,7 +37,7 @@ namespace Eldelin
             CallingThread.Current.AddPeriodicTimer(TimeSpan.FromDays(1), () =>
             {
                 _Sync();
-                // Returning false here appears to keep the periodic timer running.
+                // Returning false keeps the periodic timer running.
                 return false;
             });
 
